@@ -25,7 +25,7 @@ namespace HttpsRequestWithCertCheck.Tests
             Task.Run(Serve);
         }
 
-        public static int FreePort()
+        private static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -44,11 +44,12 @@ namespace HttpsRequestWithCertCheck.Tests
 
                 var request = context.Request;
                 string received = new StreamReader(request.InputStream).ReadToEnd();
-                string answer = request.Url.AbsolutePath == "/missing"
+                bool missing = request.Url.AbsolutePath == "/missing";
+                string answer = missing
                     ? "nothing here"
                     : string.Join("\n", request.HttpMethod, request.Headers["Authorization"], request.ContentType, received);
 
-                context.Response.StatusCode = request.Url.AbsolutePath == "/missing" ? 404 : 200;
+                context.Response.StatusCode = missing ? 404 : 200;
                 byte[] bytes = Encoding.UTF8.GetBytes(answer);
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
