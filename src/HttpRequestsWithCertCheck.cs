@@ -621,7 +621,7 @@ namespace HttpsRequestWithCertCheck
             
             try
             {
-                using (WebClientEx _webClient = new WebClientEx())
+                using (WebClientEx _webClient = new WebClientEx() { Timeout = aTimeout })
                 {
                     _webClient.DownloadFile(aUrl, aDestination);
                     _status = WebExceptionStatus.Success;
@@ -669,6 +669,8 @@ namespace HttpsRequestWithCertCheck
 
     internal class WebClientEx: WebClient
     {
+        public Int32 Timeout { get; set; }
+
         /// <summary>
         /// Override the WebClient GetWebRequest to validate the server certificate against the SSL Policy
         /// </summary>
@@ -676,6 +678,7 @@ namespace HttpsRequestWithCertCheck
         {
 			HttpWebRequest _request = (HttpWebRequest)WebRequest.Create(address);
 
+            _request.Timeout = Timeout;
             _request.ServerCertificateValidationCallback += ValidateRemoteCertificate;
 
             return _request;

@@ -99,11 +99,15 @@ namespace HttpsRequestWithCertCheck.Tests
             _silent.Start();
             try
             {
+                string _url = "http://127.0.0.1:" + ((IPEndPoint)_silent.LocalEndpoint).Port + "/";
                 var _clock = System.Diagnostics.Stopwatch.StartNew();
-                HttpResultRecord _record = Call("HttpGetNoAuth", "http://127.0.0.1:" + ((IPEndPoint)_silent.LocalEndpoint).Port + "/", "text/plain", 300);
-
-                Assert.Equal((int)WebExceptionStatus.Timeout, _record.ResponseStatus);
-                Assert.Equal(0, _record.ResponseCode);
+                foreach (HttpResultRecord _record in new[] {
+                    Call("HttpGetNoAuth", _url, "text/plain", 300),
+                    Call("HttpDownloadFile", _url, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), 300) })
+                {
+                    Assert.Equal((int)WebExceptionStatus.Timeout, _record.ResponseStatus);
+                    Assert.Equal(0, _record.ResponseCode);
+                }
                 Assert.True(_clock.ElapsedMilliseconds < 5000);
             }
             finally
